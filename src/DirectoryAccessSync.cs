@@ -140,7 +140,7 @@ namespace RenvoVio.TorveLio.Security
                     // First throws if a linked user has no Active credential, which rolls back the
                     // whole import.
                     var credential =
-                        credentials.First(c => c.SecurityUserId == user.Id && c.AuthenticationType == (int)IdentityProvider.AuthenticationType.Active);
+                        credentials.First(c => c.SecurityUserId == user.Id && c.AuthenticationType == (int)AuthenticationType.Domain);
                     if (credential.Login != lu.Login)
                     {
                         credential.StartTracking();
@@ -198,7 +198,7 @@ namespace RenvoVio.TorveLio.Security
 
                     var credential = new SecurityCredential
                     {
-                        AuthenticationType = (byte)IdentityProvider.AuthenticationType.Active,
+                        AuthenticationType = (byte)AuthenticationType.Domain,
                         Login = lu.Login,
                         SecurityUserId = user.Id,
                         Id = Guid.NewGuid()
