@@ -20,7 +20,8 @@ using RenvoVio.TorveLio.Security.IdentityProvider;
 using RenvoVio.TorveLio.Security.Providers;
 
 var builder = WebApplication.CreateBuilder(args);
-builder.Configuration.AddJsonFile("config.json");
+// Command-line settings override config.json.
+builder.Configuration.AddJsonFile("config.json").AddCommandLine(args);
 var configuration = builder.Configuration;
 var services = builder.Services;
 
