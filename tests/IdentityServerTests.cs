@@ -1,8 +1,12 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using IdentityServer4.Validation;
 using Microsoft.AspNetCore.Http;
@@ -66,5 +70,27 @@ public class IdentityServerTests
         Assert.True(await validator.IsRedirectUriValidAsync("https://app.example.org/silentRenew.html", spa));
         Assert.False(await validator.IsRedirectUriValidAsync("https://other.example.org/silentRenew.html", spa));
         Assert.True(await validator.IsPostLogoutRedirectUriValidAsync("https://app.example.org/Account/Login", spa));
+    }
+
+    [Fact]
+    public async Task OutsideDevelopmentTheCertificateFileSignsAndAMissingFileFallsBack()
+    {
+        using var key = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=signing", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        var file = Path.GetTempFileName();
+        File.WriteAllBytes(file, certificate.Export(X509ContentType.Pfx, "pwd"));
+
+        using (var host = ExampleHost.Start("environment=Production", $"IdentityServerSettings:CertificateFile={file}", "IdentityServerSettings:CertificatePassword=pwd"))
+        {
+            var keys = (await host.Client().Json("/.well-known/openid-configuration/jwks")).GetProperty("keys");
+            Assert.Equal(certificate.Thumbprint, keys[0].GetProperty("kid").GetString());
+        }
+        using (var host = ExampleHost.Start("environment=Production", "IdentityServerSettings:CertificateFile=/nonexistent.pfx"))
+        {
+            var keys = (await host.Client().Json("/.well-known/openid-configuration/jwks")).GetProperty("keys");
+            Assert.NotEqual(certificate.Thumbprint, keys[0].GetProperty("kid").GetString());
+        }
+        File.Delete(file);
     }
 }
