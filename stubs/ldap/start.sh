@@ -1,14 +1,12 @@
 #!/bin/sh
 # Starts the stand-in directory server (OpenLDAP slapd) on ldap://127.0.0.1:38900/ in a fresh data
-# folder, waits until it answers and loads seed.ldif. A server this script started before is stopped
-# first. Stop it with: kill $(cat stubs/ldap/data/slapd.pid)
+# folder, waits until it answers and loads seed.ldif. A server that this script started before, from
+# any checkout, is stopped first. Stop it with: kill $(cat stubs/ldap/data/slapd.pid)
 set -e
 DIR=$(cd "$(dirname "$0")" && pwd)
 URL=ldap://127.0.0.1:38900/
-if [ -f "$DIR/data/slapd.pid" ]; then
-    kill "$(cat "$DIR/data/slapd.pid")" 2>/dev/null || true
-    while ldapsearch -x -H $URL -b "" -s base >/dev/null 2>&1; do sleep 0.1; done
-fi
+pkill -f "slapd -f .* -h $URL" || true
+while ldapsearch -x -H $URL -b "" -s base >/dev/null 2>&1; do sleep 0.1; done
 rm -rf "$DIR/data"
 mkdir -p "$DIR/data"
 sed "s|DIR|$DIR|g" "$DIR/slapd.conf" > "$DIR/data/slapd.conf"
