@@ -19,7 +19,7 @@ public class CookieProviderTests
         Assert.True(await anna.Login("corp\\anna", "anna-pass"));
         Assert.Equal("Anna Berg", (await anna.Json("/account/user")).GetProperty("name").GetString());
 
-        ExampleHost.Run("ldapdelete", "-x -H ldap://127.0.0.1:38900/ -D cn=admin,dc=corp -w admin uid=anna,ou=people,dc=corp");
+        ExampleHost.DeleteFromDirectory("anna");
         await manager.Json("/account/import", HttpMethod.Post);
 
         var authorized = await anna.PostAsync("/account/import", null);

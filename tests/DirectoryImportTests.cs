@@ -25,7 +25,7 @@ public class DirectoryImportTests
         Assert.Equal(new[] { "Accounting", "Sales" }, boris.Groups.Value.OrderBy(g => g));
         Assert.Equal(SecurityCredential.AuthType.AD, (await SecurityUser.GetCredentialByLogin("corp\\carl")).AuthenticationType);
 
-        ExampleHost.Run("ldapdelete", "-x -H ldap://127.0.0.1:38900/ -D cn=admin,dc=corp -w admin uid=carl,ou=people,dc=corp");
+        ExampleHost.DeleteFromDirectory("carl");
         var second = await client.Json("/account/import", HttpMethod.Post);
         Assert.Equal(1, second.GetProperty("userResult").GetProperty("locked").GetInt32());
         Assert.True((await SecurityUser.SelectByPrincipal("corp\\carl")).IsLocked);

@@ -78,7 +78,10 @@ internal static class ExampleHost
     /// </summary>
     public static void StartDirectory() => Run("sh", "stubs/ldap/start.sh");
 
-    public static void Run(string file, string arguments)
+    public static void DeleteFromDirectory(string uid) =>
+        Run("ldapdelete", $"-x -H ldap://127.0.0.1:38900/ -D cn=admin,dc=corp -w admin uid={uid},ou=people,dc=corp");
+
+    private static void Run(string file, string arguments)
     {
         using var process = Process.Start(new ProcessStartInfo(file, arguments) { WorkingDirectory = Root });
         process.WaitForExit();
