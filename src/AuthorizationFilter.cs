@@ -1,4 +1,5 @@
 using System.Linq;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Authorization;
 using Microsoft.AspNetCore.Mvc.Controllers;
 using Microsoft.AspNetCore.Mvc.Filters;
@@ -28,7 +29,7 @@ namespace RenvoVio.TorveLio.Security
                         TorveLioRuntime.Security.CurrentUser == null
                     )
                     {
-                        context.HttpContext.Response.Redirect($"/account/login?ReturnUrl={context.HttpContext.Request.Path}");
+                        context.Result = new RedirectResult($"/account/login?ReturnUrl={context.HttpContext.Request.Path}");
                     }
                 }
             }

@@ -22,12 +22,26 @@ public class CookieProviderTests
         ExampleHost.DeleteFromDirectory("anna");
         await manager.Json("/account/import", HttpMethod.Post);
 
+        ExampleHost.DeleteFromDirectory("carl");
         var authorized = await anna.PostAsync("/account/import", null);
         Assert.Equal(HttpStatusCode.Redirect, authorized.StatusCode);
         Assert.Equal("/account/login?ReturnUrl=/account/import", authorized.Headers.Location.OriginalString);
+        Assert.Equal("", await authorized.Content.ReadAsStringAsync());
+        Assert.False((await SecurityUser.SelectByPrincipal("corp\\carl")).IsLocked);
         var anonymous = await anna.GetAsync("/account/user");
         Assert.Equal(HttpStatusCode.OK, anonymous.StatusCode);
         Assert.Equal("null", await anonymous.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task AnAnonymousCallerIsRefusedWhereAGroupOrSignInIsNeeded()
+    {
+        using var host = ExampleHost.Start("ObsoleteCookieProvider=true");
+        var anonymous = host.Client();
+        Assert.Equal("false", await anonymous.GetStringAsync("/account/form?name=Orders&permission=Read"));
+        Assert.Equal("false", await anonymous.GetStringAsync("/account/codeaction?name=ExportOrders"));
+        Assert.False(RenvoVio.TorveLio.Core.TorveLioRuntime.Security.CheckAnonymousFormAccess("Orders"));
+        Assert.True(RenvoVio.TorveLio.Core.TorveLioRuntime.Security.CheckAnonymousFormAccess("Welcome"));
     }
 
     [Fact]

@@ -6,8 +6,7 @@ using RenvoVio.TorveLio.Core;
 using RenvoVio.TorveLio.Security.OpenIdConnect;
 
 /// <summary>
-/// One action a job of the security module. The results are JSON without a status of their own,
-/// so a redirect that AuthorizationFilter sets stands.
+/// One action a job of the security module.
 /// </summary>
 [Authorize]
 [Route("account")]

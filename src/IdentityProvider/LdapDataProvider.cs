@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Novell.Directory.Ldap;
 using RenvoVio.TorveLio.Security.Exceptions;
 
@@ -106,11 +107,11 @@ namespace RenvoVio.TorveLio.Security.IdentityProvider
 
         private IEnumerable<KeyValuePair<string, string>> DeconstructStringAttribute(string attr)
         {
-            return attr.Split(',')
+            return Regex.Split(attr, @"(?<!\\),")
                 .Select(x =>
                 {
                     string[] pair = x.Split('=');
-                    return new KeyValuePair<string, string>(pair[0].ToLower(), pair[1]);
+                    return new KeyValuePair<string, string>(pair[0].ToLower(), pair[1].Replace("\\,", ","));
                 });
         }
 

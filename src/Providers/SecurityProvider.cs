@@ -302,7 +302,7 @@ namespace RenvoVio.TorveLio.Security.Providers
 
             if (!result)
             {
-                result = await RenvoVio.TorveLio.Core.Metadata.DbObjects.SecurityUser.CheckPermission(CurrentUser.GetOperationUserId(), form.SecurityGroup, permissionCode, false);
+                result = CurrentUser != null && await RenvoVio.TorveLio.Core.Metadata.DbObjects.SecurityUser.CheckPermission(CurrentUser.GetOperationUserId(), form.SecurityGroup, permissionCode, false);
             }
 
             return result;
@@ -311,12 +311,12 @@ namespace RenvoVio.TorveLio.Security.Providers
         public bool CheckAnonymousFormAccess(Core.Metadata.Form form)
         {
             var loginFormException = form.Name.ToLower() == "login";
-            return (!CurrentUser.IsAnonymous | loginFormException) || form.IsAnonymous;
+            return (CurrentUser?.IsAnonymous == false | loginFormException) || form.IsAnonymous;
         }
 
         public async Task<bool> CheckCodeActionPermissionAsync(string name, bool defaultIfPermissionNotExists)
         {
-            return await RenvoVio.TorveLio.Core.Metadata.DbObjects.SecurityUser
+            return CurrentUser != null && await RenvoVio.TorveLio.Core.Metadata.DbObjects.SecurityUser
                 .CheckPermission(CurrentUser.GetOperationUserId(), name, "Execute", defaultIfPermissionNotExists)
                 .ConfigureAwait(false);
         }
