@@ -19,6 +19,7 @@ public class SignInTests
         Assert.Equal("clerk", impersonating.GetProperty("impersonatedUserName").GetString());
         await client.Json("/account/logoff");
         Assert.True((await client.Json("/account/user")).GetProperty("isAnonymous").GetBoolean());
+        Assert.True((await client.Json("/account/logoff")).GetBoolean());
         Assert.False(await client.Login("manager", "wrong"));
         Assert.False(await client.Login("locked", "locked-pass"));
     }

@@ -306,7 +306,8 @@ namespace RenvoVio.TorveLio.Security.Providers
         {
             await AuthenticationHttpContextExtensions.SignOutAsync(_accessor.HttpContext);
             var user = _accessor.HttpContext.User;
-            await _events.RaiseAsync(new UserLogoutSuccessEvent(user.GetSubjectId(), user.GetDisplayName()));
+            if (user.Identity.IsAuthenticated)
+                await _events.RaiseAsync(new UserLogoutSuccessEvent(user.GetSubjectId(), user.GetDisplayName()));
         }
 
         public async Task AuthenticateAsync(string login)
