@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
+using RenvoVio.TorveLio.Core;
 using RenvoVio.TorveLio.Core.Metadata.DbObjects;
 using Xunit;
 
@@ -40,8 +41,8 @@ public class CookieProviderTests
         var anonymous = host.Client();
         Assert.Equal("false", await anonymous.GetStringAsync("/account/form?name=Orders&permission=Read"));
         Assert.Equal("false", await anonymous.GetStringAsync("/account/codeaction?name=ExportOrders"));
-        Assert.False(RenvoVio.TorveLio.Core.TorveLioRuntime.Security.CheckAnonymousFormAccess("Orders"));
-        Assert.True(RenvoVio.TorveLio.Core.TorveLioRuntime.Security.CheckAnonymousFormAccess("Welcome"));
+        Assert.False(TorveLioRuntime.Security.CheckAnonymousFormAccess("Orders"));
+        Assert.True(TorveLioRuntime.Security.CheckAnonymousFormAccess("Welcome"));
     }
 
     [Fact]

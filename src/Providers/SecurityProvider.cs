@@ -302,7 +302,8 @@ namespace RenvoVio.TorveLio.Security.Providers
 
             if (!result)
             {
-                result = CurrentUser != null && await RenvoVio.TorveLio.Core.Metadata.DbObjects.SecurityUser.CheckPermission(CurrentUser.GetOperationUserId(), form.SecurityGroup, permissionCode, false);
+                var user = await GetCurrentUserAsync();
+                result = user != null && await RenvoVio.TorveLio.Core.Metadata.DbObjects.SecurityUser.CheckPermission(user.GetOperationUserId(), form.SecurityGroup, permissionCode, false);
             }
 
             return result;
@@ -316,8 +317,9 @@ namespace RenvoVio.TorveLio.Security.Providers
 
         public async Task<bool> CheckCodeActionPermissionAsync(string name, bool defaultIfPermissionNotExists)
         {
-            return CurrentUser != null && await RenvoVio.TorveLio.Core.Metadata.DbObjects.SecurityUser
-                .CheckPermission(CurrentUser.GetOperationUserId(), name, "Execute", defaultIfPermissionNotExists)
+            var user = await GetCurrentUserAsync();
+            return user != null && await RenvoVio.TorveLio.Core.Metadata.DbObjects.SecurityUser
+                .CheckPermission(user.GetOperationUserId(), name, "Execute", defaultIfPermissionNotExists)
                 .ConfigureAwait(false);
         }
 
