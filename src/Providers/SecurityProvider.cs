@@ -105,13 +105,13 @@ namespace RenvoVio.TorveLio.Security.Providers
 
                     if (Guid.TryParse(impUserIdStr, out var impUserId))
                     {
-                        var impWUser = await DbObject<RenvoVio.TorveLio.Core.Metadata.DbObjects.SecurityUser>.SelectByKey(impUserId);
+                        var impUser = await DbObject<RenvoVio.TorveLio.Core.Metadata.DbObjects.SecurityUser>.SelectByKey(impUserId);
 
-                        result.ImpersonatedUserName = impWUser?.Name;
+                        result.ImpersonatedUserName = impUser?.Name;
                         
-                        if (impWUser != null)
+                        if (impUser != null)
                         {
-                            var rolesGuids = await impWUser.Roles.AsyncValue;
+                            var rolesGuids = await impUser.Roles.AsyncValue;
                             if (rolesGuids != null)
                             {
                                 result.ImpersonatedUserRoles = rolesGuids;
@@ -208,7 +208,7 @@ namespace RenvoVio.TorveLio.Security.Providers
             var result = false;
             switch (credential.AuthenticationType)
             {
-                case 0:
+                case SecurityCredential.AuthType.Classic:
                     if (credential.PasswordSalt == null || credential.PasswordHash == null)
                     {
                         result = false;
@@ -218,7 +218,7 @@ namespace RenvoVio.TorveLio.Security.Providers
                         result = HashHelper.GenerateStringHash(password, credential.PasswordSalt) == credential.PasswordHash;
                     }
                     break;
-                case 1:
+                case SecurityCredential.AuthType.AD:
 
                     var userToken = IntPtr.Zero;
                     try
@@ -229,9 +229,9 @@ namespace RenvoVio.TorveLio.Security.Providers
                             return false;
                         }
 
-                        var domain = loginSplit[1];
-                        var userName = loginSplit[0];
-                        userToken = NativeMethods.LogonUser(domain, password, userName);
+                        var userName = loginSplit[1];
+                        var domain = loginSplit[0];
+                        userToken = NativeMethods.LogonUser(userName, password, domain);
                         result = userToken != IntPtr.Zero;
                     }
                     finally
