@@ -84,7 +84,7 @@ namespace RenvoVio.TorveLio.Security.OpenIdConnect
 
             await (new SecurityCredential
             {
-                AuthenticationType = 2,
+                AuthenticationType = (byte)AuthenticationType.External,
                 Login = userId,
                 SecurityUserId = user.Id,
                 Id = Guid.NewGuid(),
