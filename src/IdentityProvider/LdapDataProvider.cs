@@ -47,7 +47,7 @@ namespace RenvoVio.TorveLio.Security.IdentityProvider
             {
                 Group grp = new Group();
 
-                foreach (LdapAttribute attribute in (System.Collections.ArrayList) entry.getAttributeSet())
+                foreach (LdapAttribute attribute in entry.getAttributeSet())
                 {
                     if (attribute.Name.ToLower() == CommonNameKey)
                     {
@@ -69,7 +69,7 @@ namespace RenvoVio.TorveLio.Security.IdentityProvider
                     Domain = GetDomain(entry)
                 };
 
-                foreach (LdapAttribute attribute in (System.Collections.ArrayList) entry.getAttributeSet())
+                foreach (LdapAttribute attribute in entry.getAttributeSet())
                 {
                     switch (attribute.Name.ToLower())
                     {
