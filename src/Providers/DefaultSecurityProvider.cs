@@ -334,17 +334,17 @@ namespace RenvoVio.TorveLio.Security.Providers
                 return false;
             }
 
-            var securityGroup = string.IsNullOrWhiteSpace(form.SecurityGroup);
-            if (!securityGroup)
+            var result = string.IsNullOrWhiteSpace(form.SecurityGroup);
+            if (!result)
             {
-                securityGroup = CurrentUser.IsAnonymous
+                result = CurrentUser.IsAnonymous
                     ? await SecurityUser.CheckPermission("Anonymous", form.SecurityGroup, permissionCode, false)
                         .ConfigureAwait(false)
                     : await SecurityUser.CheckPermission(CurrentUser.GetOperationUserId(), form.SecurityGroup,
                         permissionCode, false).ConfigureAwait(false);
             }
 
-            return securityGroup;
+            return result;
         }
 
         public bool CheckAnonymousFormAccess(string formName)
