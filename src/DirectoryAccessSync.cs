@@ -137,7 +137,7 @@ namespace RenvoVio.TorveLio.Security
                         await user.ApplyAsync().ConfigureAwait(false);
                     }
 
-                    // First throws if a linked user has no Active credential, which rolls back the
+                    // First throws if a linked user has no Domain credential, which rolls back the
                     // whole import.
                     var credential =
                         credentials.First(c => c.SecurityUserId == user.Id && c.AuthenticationType == (int)AuthenticationType.Domain);
