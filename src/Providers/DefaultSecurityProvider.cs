@@ -388,13 +388,11 @@ namespace RenvoVio.TorveLio.Security.Providers
 
         public async Task<IEnumerable<Core.Security.ExternalLoginProviderInfo>> GetExternalProvidersAsync()
         {
-            var result = (await _authenticationSchemeProvider.GetAllSchemesAsync()).Where(x => !string.IsNullOrWhiteSpace(x.DisplayName)).Select(x => new Core.Security.ExternalLoginProviderInfo
+            return (await _authenticationSchemeProvider.GetAllSchemesAsync()).Where(x => !string.IsNullOrWhiteSpace(x.DisplayName)).Select(x => new Core.Security.ExternalLoginProviderInfo
             {
                 Name = x.Name,
                 DisplayName = x.DisplayName
             });
-
-            return result;
         }
 
         private static async Task<IdentityServerUser> GetIdentityServerUserAsync(string login)
