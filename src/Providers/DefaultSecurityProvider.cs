@@ -306,7 +306,7 @@ namespace RenvoVio.TorveLio.Security.Providers
         {
             await AuthenticationHttpContextExtensions.SignOutAsync(_accessor.HttpContext);
             var user = _accessor.HttpContext.User;
-            if (user.Identity.IsAuthenticated)
+            if (user.IsAuthenticated())
                 await _events.RaiseAsync(new UserLogoutSuccessEvent(user.GetSubjectId(), user.GetDisplayName()));
         }
 
